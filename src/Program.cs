@@ -70,14 +70,14 @@ namespace LanroBex
 		{
 			try
 			{
-				logFilePath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+				logFilePath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create);
 				// The folder name is fixed. Both branches leave logFilePath ending in "/", so the
 				// file name can be appended directly.
 				logFilePath += "/Domínio Web Plugin/JalreDex";
 
 				if (!Directory.Exists(logFilePath))
 				{
-					logFilePath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+					logFilePath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create);
 					logFilePath += "/Domínio Web Plugin/JalreDex/";
 					Directory.CreateDirectory(logFilePath);
 				}
