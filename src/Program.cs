@@ -341,8 +341,10 @@ namespace LanroBex
         static async Task<LogInInformation> SendMessageToWebServerAsync()
 		{
 			HttpClient client = new HttpClient();
-			// ResponseTimeout is read as seconds, so a value of 30 gives a 30-second limit.
-			client.Timeout = TimeSpan.FromSeconds(request.ResponseTimeout);
+			// ResponseTimeout is read as seconds, so a value of 30 gives a 30-second limit. Without a
+			// positive value the client keeps its default limit.
+			if (request.ResponseTimeout > 0)
+				client.Timeout = TimeSpan.FromSeconds(request.ResponseTimeout);
 			string json = JsonConvert.SerializeObject(responseMessage);
 
             if (testing)
@@ -377,7 +379,7 @@ namespace LanroBex
 				InsertEvent("Json sent: " + json);
                 InsertEvent(Ex0.Message);
                 InsertEvent(Ex0.StackTrace);
-                InsertEvent(Ex0.InnerException.Message);
+                InsertEvent(Ex0.InnerException?.Message);
             }
 			catch (Exception Ex0)
 			{

@@ -20,9 +20,9 @@ namespace LanroBex.Tests
 
 		static string LogDir(string home) => Path.Combine(home, "Documents", "Domínio Web Plugin", "JalreDex");
 
-		static string Req(string url, int action) =>
+		static string Req(string url, int action, string timeout = ",\"ResponseTimeout\":10") =>
 			"req=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(String.Format(
-				"{{\"RequestID\":\"r-7\",\"Action\":{0},\"ResponseURL\":\"{1}\",\"ResponseTimeout\":10}}", action, url)));
+				"{{\"RequestID\":\"r-7\",\"Action\":{0},\"ResponseURL\":\"{1}\"{2}}}", action, url, timeout)));
 
 		/// <summary>
 		/// Runs Program.dll as its users do, with HOME at home, against an HttpListener on 127.0.0.1 that
@@ -101,6 +101,44 @@ namespace LanroBex.Tests
 			Assert.Equal(2, run.Posts.Count);
 			AssertPost(run.Posts[1], outcome, errorMessage);
 			Assert.Equal("", run.Output);
+		}
+
+		[Fact]
+		public void RequestWithoutTimeoutStillPosts()
+		{
+			var run = Run(NewHome(), url => new[] { Req(url, 1, "") }, (200, "{\"Action\":100}"));
+
+			Assert.Equal(2, run.Posts.Count);
+			AssertPost(run.Posts[1], 100, "");
+		}
+
+		[Fact]
+		public void ServerThatIsNotHttpIsReportedAsError()
+		{
+			var server = new TcpListener(IPAddress.Loopback, 0);
+			server.Start();
+			Task.Run(async () =>
+			{
+				while (true)
+				{
+					var client = await server.AcceptTcpClientAsync();
+					_ = Task.Run(() =>
+					{
+						using (client)
+						{
+							client.GetStream().Write(Encoding.ASCII.GetBytes("garbage\r\n\r\n"));
+							client.Client.Shutdown(SocketShutdown.Send);
+							client.GetStream().CopyTo(Stream.Null);
+						}
+					});
+				}
+			});
+			string url = String.Format("http://127.0.0.1:{0}/", ((IPEndPoint)server.LocalEndpoint).Port);
+
+			var run = Run(NewHome(), _ => new[] { Req(url, 1) }, (200, "{}"));
+
+			Assert.Contains("Received an invalid status line", run.Log);
+			Assert.Contains("\"ErrorMessage\":\"Error getting response from server.\"", run.Log);
 		}
 
 		[Fact]
