@@ -18,6 +18,8 @@ namespace LanroBex.Tests
 		#region Helpers
 		static string NewHome() => Directory.CreateTempSubdirectory().FullName;
 
+		static string UrlOf(TcpListener listener) => String.Format("http://127.0.0.1:{0}/", ((IPEndPoint)listener.LocalEndpoint).Port);
+
 		static string LogDir(string home) => Path.Combine(home, "Documents", "Domínio Web Plugin", "JalreDex");
 
 		static string Req(string url, int action, string timeout = ",\"ResponseTimeout\":10") =>
@@ -33,7 +35,7 @@ namespace LanroBex.Tests
 		{
 			var probe = new TcpListener(IPAddress.Loopback, 0);
 			probe.Start();
-			string url = String.Format("http://127.0.0.1:{0}/", ((IPEndPoint)probe.LocalEndpoint).Port);
+			string url = UrlOf(probe);
 			probe.Stop();
 
 			var posts = new List<JsonElement>();
@@ -133,7 +135,7 @@ namespace LanroBex.Tests
 					});
 				}
 			});
-			string url = String.Format("http://127.0.0.1:{0}/", ((IPEndPoint)server.LocalEndpoint).Port);
+			string url = UrlOf(server);
 
 			var run = Run(NewHome(), _ => new[] { Req(url, 1) }, (200, "{}"));
 
